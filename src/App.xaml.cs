@@ -20,7 +20,7 @@ namespace StudcraftInstaller
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Studcraft");
         private static readonly string LauncherPath = Path.Combine(AppDataPath, "launcher");
 
-        private const string ManifestUrl = "https://updates.example/versions.json";
+        private static readonly string ManifestUrl = Environment.GetEnvironmentVariable("STUDCRAFT_MANIFEST_URL") ?? "https://updates.example/versions.json";
         private readonly HttpClient _httpClient = new HttpClient();
 
         public MainWindow()
