@@ -105,7 +105,7 @@ namespace StudcraftInstaller
 
             // 4. Create Shortcut (via PowerShell)
             UpdateStatus("Creating shortcuts...");
-            CreateDesktopShortcut(launcherExe);
+            await Task.Run(() => CreateDesktopShortcut(launcherExe));
         }
 
         private void CreateDesktopShortcut(string targetPath)
@@ -125,8 +125,8 @@ namespace StudcraftInstaller
                     CreateNoWindow = true,
                     UseShellExecute = false
                 };
-                var p = System.Diagnostics.Process.Start(psi);
-                p?.WaitForExit();
+                using var p = System.Diagnostics.Process.Start(psi);
+                p?.WaitForExit(TimeSpan.FromSeconds(30));
             }
             catch (Exception) { /* ignore shortcut error, it's not critical */ }
         }
